@@ -569,7 +569,7 @@ namespace PuliziaPC
             catch (Exception ex) { Errore(ex); return; }
             // The combo index is cast straight to Analisi, so the order of the items added to tipo
             // must match the order of those enum values.
-            var categoria = pagina == 1 ? Analisi.CacheGiochi : (Analisi)tipo.SelectedIndex;
+            var categoria = pagina == 1 ? Analisi.Cache : (Analisi)tipo.SelectedIndex;
             SvuotaRisultati();
             scansione = new CancellationTokenSource(); var token = scansione.Token;
             occupata = true; Progresso("Scansione in corso", null); AggiornaComandi();

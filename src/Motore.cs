@@ -126,7 +126,7 @@ namespace PuliziaPC {
             try {
               FileAttributes attributi = File.GetAttributes(item);
               if ((attributi & FileAttributes.Directory) != 0) pila.Push(item);
-              else if (tipo != Analisi.Pulizia || Estensioni.Contains(Path.GetExtension(item), Confronto)) cartelle.Add(item);
+              else if (tipo != Analisi.Residui || Estensioni.Contains(Path.GetExtension(item), Confronto)) cartelle.Add(item);
             } catch (IOException) {
               Saltati++;
             } catch (UnauthorizedAccessException) {
@@ -149,7 +149,7 @@ namespace PuliziaPC {
         try {
           if (!Consentito(path, false)) { Saltati++; continue; }
           var info = new FileInfo(path);
-          if (tipo == Analisi.Pulizia && info.LastWriteTimeUtc > limite) continue;
+          if (tipo == Analisi.Residui && info.LastWriteTimeUtc > limite) continue;
           if (tipo == Analisi.Grandi && info.Length < Soglia) continue;
           if (tipo == Analisi.Duplicati && info.Length == 0) continue;
           candidati.Add(new Risultato(info));
