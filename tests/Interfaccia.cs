@@ -72,6 +72,9 @@ namespace PuliziaPC.Tests {
         public static T Trova<T>(Control radice, Func<T, bool> filtro = null) where T : Control =>
             Discendenti(radice).OfType<T>().FirstOrDefault(x => filtro == null || filtro(x));
 
+        public static string[] Celle(ListViewItem riga) =>
+            riga.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text).ToArray();
+
         public static Button Pulsante(Control radice, string testo) => Trova<Button>(radice, x => x.Text == testo);
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace PuliziaPC.Tests {
 
         static void Cambia(Control lavoro, string voce, string azione, string titolo) {
             Esegui(() => Riga(lavoro, voce).Selected = true);
-            Assert.Equal(azione, Esegui(() => Trova<Button>(lavoro, x => x.Text == azione)?.Text));
+            Assert.NotNull(Esegui(() => Pulsante(lavoro, azione)));
             Avvia(() => Pulsante(lavoro, azione).PerformClick());
             Assert.Equal(azione + " «" + voce + "»?", Rispondi(titolo, DialogResult.Yes));
         }
@@ -57,16 +57,13 @@ namespace PuliziaPC.Tests {
                 chiave.SetValue("Trentadue", "/usr/bin/trentadue /s");
             var lavoro = Apri("Pulizia registro");
             Avvia(() => Pulsante(lavoro, "Controllo esteso").PerformClick());
-            var letto = Chiudi("Controllo esteso", dialogo => Tuple(dialogo));
+            var letto = Chiudi("Controllo esteso", dialogo => System.Tuple.Create(
+                Trova<ListView>(dialogo).Items.Cast<ListViewItem>().Select(x => string.Join("|", Celle(x))).ToArray(),
+                Trova<Label>(dialogo, x => x.Text.EndsWith("orfane rilevate")).Text));
             Assert.Equal(new[] {
                 @"Macchina|HKLM\Software\Microsoft\Windows\CurrentVersion\Run|Attiva|/usr/bin/macchina",
                 @"Trentadue|HKLM\Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run|Attiva|/usr/bin/trentadue /s" }, letto.Item1);
             Assert.Equal("2 esaminate · 0 orfane rilevate", letto.Item2);
         }
-
-        static System.Tuple<string[], string> Tuple(Form dialogo) => System.Tuple.Create(
-            Trova<ListView>(dialogo).Items.Cast<ListViewItem>()
-                .Select(x => string.Join("|", x.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(y => y.Text))).ToArray(),
-            Trova<Label>(dialogo, x => x.Text.EndsWith("orfane rilevate")).Text);
     }
 }

@@ -9,9 +9,6 @@ using static PuliziaPC.Tests.Interfaccia;
 
 namespace PuliziaPC.Tests {
     public class SicurezzaTest {
-        static string[] Celle(ListViewItem riga) =>
-            riga.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text).ToArray();
-
         [Fact]
         public void PorteLocaliMostranoIlProcessoInAscolto() {
             var ascolto = new TcpListener(IPAddress.Loopback, 0);
