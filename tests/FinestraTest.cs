@@ -45,6 +45,10 @@ namespace PuliziaPC.Tests {
             Esegui(() => Campo<TextBox>(Principale, "cartella").Text = "Documenti");
             Avvia(() => Pulsante(lavoro, "Scansiona").PerformClick());
             Assert.Equal("Serve un percorso locale assoluto.", Rispondi("CheckWin"));
+            // A drive-letter folder passes Normalizza, which asks kernel32 for its long name.
+            Esegui(() => Campo<TextBox>(Principale, "cartella").Text = @"C:\Dati");
+            Avvia(() => Pulsante(lavoro, "Scansiona").PerformClick());
+            Assert.Equal("Scegli una cartella su un disco locale, al di fuori delle aree di sistema.", Rispondi("CheckWin"));
             var errore = Assert.Throws<IOException>(() => Motore.Normalizza(@"\\server\condivisione"));
             Assert.Equal("Serve un percorso locale assoluto.", errore.Message);
         }

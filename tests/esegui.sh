@@ -9,5 +9,5 @@ runner=$(dotnet msbuild tests -getProperty:XunitConsole48Path)
 prova=$(mktemp -d)
 trap 'rm -rf "$prova"' EXIT
 HOME=$prova/home XDG_DATA_HOME=$prova/dati MONO_REGISTRY_PATH=$prova/registro \
-    LD_LIBRARY_PATH=$PWD/stubs PATH=$PWD/stubs:$PATH \
+    LD_LIBRARY_PATH=$PWD/stubs LD_PRELOAD=$PWD/stubs/libkernel32.so PATH=$PWD/stubs:$PATH \
     xvfb-run -a mono "$runner" tests/bin/Release/net48/PuliziaPC.Tests.dll -parallel none
