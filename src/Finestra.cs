@@ -506,9 +506,13 @@ namespace PuliziaPC
             try
             {
                 if (string.IsNullOrEmpty(cartella.Text)) { stato.Text = "Scegli una cartella per iniziare."; return; }
-                // DriveInfo accepts only drive roots. A network path makes it throw
-                // ArgumentException, which shows the local path hint.
-                var disco = new DriveInfo(Path.GetPathRoot(Motore.Normalizza(cartella.Text)));
+                // DriveInfo accepts only drive roots. A relative or network path is refused by
+                // Normalizza first, and is turned into ArgumentException, which shows the local path
+                // hint; IOException is left to a drive that is not ready.
+                string radice;
+                try { radice = Path.GetPathRoot(Motore.Normalizza(cartella.Text)); }
+                catch (IOException ex) { throw new ArgumentException(ex.Message, ex); }
+                var disco = new DriveInfo(radice);
                 stato.Text = disco.Name + "   " + Misura(disco.AvailableFreeSpace) + " disponibili / " +
                     Misura(disco.TotalSize) + " totali";
             }

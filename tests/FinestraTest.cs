@@ -43,6 +43,7 @@ namespace PuliziaPC.Tests {
         public void PuliziaFileRifiutaUnPercorsoNonLocale() {
             var lavoro = Apri("Pulizia file");
             Esegui(() => Campo<TextBox>(Principale, "cartella").Text = "Documenti");
+            Assert.Equal(@"Indica un percorso locale, per esempio C: o C:\Users.", Esegui(() => Campo<ToolStripStatusLabel>(Principale, "stato").Text));
             Avvia(() => Pulsante(lavoro, "Scansiona").PerformClick());
             Assert.Equal("Serve un percorso locale assoluto.", Rispondi("CheckWin"));
             // A drive-letter folder passes Normalizza, which asks kernel32 for its long name.
