@@ -506,9 +506,8 @@ namespace PuliziaPC
             try
             {
                 if (string.IsNullOrEmpty(cartella.Text)) { stato.Text = "Scegli una cartella per iniziare."; return; }
-                // DriveInfo accepts only drive roots. A relative or network path is refused by
-                // Normalizza first, and is turned into ArgumentException, which shows the local path
-                // hint; IOException is left to a drive that is not ready.
+                // A relative or network path is refused by Normalizza, whose IOException becomes the
+                // local path hint; IOException from DriveInfo means a drive that is not ready.
                 string radice;
                 try { radice = Path.GetPathRoot(Motore.Normalizza(cartella.Text)); }
                 catch (IOException ex) { throw new ArgumentException(ex.Message, ex); }
