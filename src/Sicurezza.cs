@@ -44,10 +44,10 @@ namespace PuliziaPC {
                 List<string> nomi = new List<string>();
                 using (var ricerca = new ManagementObjectSearcher(
                     "root\\SecurityCenter2", "SELECT displayName FROM AntivirusProduct"))
-                using (var breviari = ricerca.Get())
-                    foreach (ManagementObject breviario in breviari)
-                        using (breviario) {
-                            string nome = breviario["displayName"] as string;
+                using (var risultati = ricerca.Get())
+                    foreach (ManagementObject prodotto in risultati)
+                        using (prodotto) {
+                            string nome = prodotto["displayName"] as string;
                             if (!string.IsNullOrWhiteSpace(nome)) nomi.Add(nome);
                         }
                 return nomi.Count == 0 ? "Nessun prodotto elencato dal Centro sicurezza."
