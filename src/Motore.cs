@@ -105,7 +105,7 @@ namespace PuliziaPC {
 
     public List<Risultato> Scansiona(Analisi tipo, CancellationToken token, Action<string, int?> progresso) {
       var candidati = new List<Risultato>();
-      var cartelle = new List<string>();
+      var elencoFile = new List<string>();
       var pila = new Stack<string>();
       pila.Push(radice);
       int visitati = 0;
@@ -126,7 +126,7 @@ namespace PuliziaPC {
             try {
               FileAttributes attributi = File.GetAttributes(item);
               if ((attributi & FileAttributes.Directory) != 0) pila.Push(item);
-              else if (tipo != Analisi.Residui || Estensioni.Contains(Path.GetExtension(item), Confronto)) cartelle.Add(item);
+              else if (tipo != Analisi.Residui || Estensioni.Contains(Path.GetExtension(item), Confronto)) elencoFile.Add(item);
             } catch (IOException) {
               Saltati++;
             } catch (UnauthorizedAccessException) {
@@ -141,10 +141,10 @@ namespace PuliziaPC {
       }
       // For duplicates, file checks take 0–40% and the two hash phases the rest.
       int peso = tipo == Analisi.Duplicati ? 40 : 100;
-      progresso("Verifica dei file", cartelle.Count == 0 ? peso : 0);
+      progresso("Verifica dei file", elencoFile.Count == 0 ? peso : 0);
       int fatti = 0, visualizzato = 0;
       DateTime limite = DateTime.UtcNow.AddDays(-7);
-      foreach (string path in cartelle) {
+      foreach (string path in elencoFile) {
         token.ThrowIfCancellationRequested();
         try {
           if (!Consentito(path, false)) { Saltati++; continue; }
@@ -161,7 +161,7 @@ namespace PuliziaPC {
           // The long cast keeps fatti * peso from overflowing int on huge folders; e.g. 250 of
           // 1000 files with peso 40 shows 10. Being in finally, skipped and failed files still
           // advance the bar.
-          int corrente = (int)((long)++fatti * peso / cartelle.Count);
+          int corrente = (int)((long)++fatti * peso / elencoFile.Count);
           if (corrente != visualizzato) { visualizzato = corrente; progresso("Verifica dei file", corrente); }
         }
       }
