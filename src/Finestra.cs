@@ -357,9 +357,9 @@ namespace PuliziaPC
         {
             // Same offsets as the text margin in DrawItem, 43 with icons and 15 without. The two
             // values must stay in step.
-            int priorita = preferenze.Icone ? 43 : 15;
+            int margine = preferenze.Icone ? 43 : 15;
             int larghezza = navigazione.Items.Cast<object>().Select(x => TextRenderer.MeasureText(x.ToString(), Font).Width).DefaultIfEmpty(0).Max();
-            int normale = Math.Max(205, larghezza + priorita + SystemInformation.VerticalScrollBarWidth + 12);
+            int normale = Math.Max(205, larghezza + margine + SystemInformation.VerticalScrollBarWidth + 12);
             // The menu goes compact when the window cannot give the full menu width plus 610 px to
             // the work area.
             menuCompatto = ClientSize.Width < normale + 610;
