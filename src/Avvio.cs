@@ -172,7 +172,7 @@ namespace PuliziaPC {
             elenco.Columns.Add("Origine", 175);
             elenco.Columns.Add("Stato", 180);
             elenco.Columns.Add("Comando o file", 330);
-            var destra = Finestra.CreaBarraAdattabile();
+            var barra = Finestra.CreaBarraAdattabile();
             var cambio = new Button { Text = "Disattiva", AutoSize = true, Enabled = false };
             var aggiorna = new Button { Text = soloRegistro ? "Analizza registro" : "Aggiorna", AutoSize = true };
             var riepilogo = new Label { AutoSize = true, Padding = new Padding(6, 6, 0, 0) };
@@ -200,7 +200,7 @@ namespace PuliziaPC {
                 elenco.Items.Clear();
                 descrizione.Text = spiegazione;
                 // This must be captured on the UI thread so the continuation can touch controls.
-                var uiThread = TaskScheduler.FromCurrentSynchronizationContext();
+                var interfaccia = TaskScheduler.FromCurrentSynchronizationContext();
                 Task.Factory.StartNew(() => LeggiVoci(soloRegistro), System.Threading.CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default)
                     .ContinueWith(task => {
                         // The dialog may have been closed while the read was still running.
@@ -223,7 +223,7 @@ namespace PuliziaPC {
                             if (risultato.Avvisi.Count != 0) descrizione.Text = spiegazione + Environment.NewLine + "Accesso limitato: " + string.Join(", ", risultato.Avvisi) + ".";
                         }
                         selezione();
-                    }, uiThread);
+                    }, interfaccia);
             };
             elenco.SelectedIndexChanged += (_, __) => selezione();
             aggiorna.Click += (_, __) => carica();
@@ -242,19 +242,19 @@ namespace PuliziaPC {
                 // Reloads after both success and failure, so the list matches the current state.
                 carica();
             };
-            destra.Controls.AddRange(new Control[] { aggiorna, cambio, riepilogo });
+            barra.Controls.AddRange(new Control[] { aggiorna, cambio, riepilogo });
             if (soloRegistro) {
                 var esteso = new Button { Text = "Controllo esteso", AutoSize = true, Enabled = Privilegi.Amministratore };
                 esteso.Click += (_, __) => ControlloRegistro.Apri(dialog);
-                destra.Controls.Add(esteso);
+                barra.Controls.Add(esteso);
                 // Index 2 places it after cambio and before riepilogo in the collection.
-                destra.Controls.SetChildIndex(esteso, 2);
+                barra.Controls.SetChildIndex(esteso, 2);
                 if (!Privilegi.Amministratore) spiegazione += " Il controllo esteso richiede la modalità amministratore.";
                 descrizione.Text = spiegazione;
             }
             // elenco comes first in the collection, so it docks last and fills the space left by
             // the other controls.
-            dialog.Controls.AddRange(new Control[] { elenco, descrizione, progresso, destra });
+            dialog.Controls.AddRange(new Control[] { elenco, descrizione, progresso, barra });
             selezione();
             // Loading starts on Shown so that the window appears before the read begins.
             dialog.Shown += (_, __) => carica();
